@@ -41,7 +41,7 @@ public sealed class BrandButton : Button
         var graphics = e.Graphics;
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-        var scale = DeviceDpi / 96f;
+        var scale = Brand.Dpi(this) / 96f;
         // Inset by one pixel and shrunk so the border pen stays inside the client area. The corner
         // radius follows DPI: 8 at 96 DPI, 12 at 144 DPI.
         using var path = Brand.Round(new RectangleF(1f, 1f, Width - 3, Height - 3), 8 * scale);

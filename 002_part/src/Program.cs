@@ -35,6 +35,7 @@ internal static class Program
         }
 
         using Mutex launch = new(true, @"Local\ObnoRia", out bool owned);
+        owned &= Compatibility.Hold("ObnoRia");
         // The "Local\" name limits the single-instance check to the current session. The relaunch
         // above runs before this point, so that process never holds the mutex.
         if (!owned)
@@ -114,7 +115,7 @@ internal sealed class SetupForm : Form
         try
         {
             // The launcher's files would be in use while it runs, so the whole step is refused.
-            if (Process.GetProcessesByName("BelvevikLauncher").Any())
+            if (Compatibility.IsRunning("BelvevikLauncher"))
                 throw new IOException("Cierra Belvevik Launcher y vuelve a intentarlo.");
             message.Text = uninstall ? "Eliminando el launcher…" : "Instalando el launcher…";
             // The checkbox is read on the UI thread before the work moves to a background thread.
@@ -162,7 +163,7 @@ internal sealed class SetupForm : Form
         GraphicsState state = g.Save();
         // Drawing uses 96-DPI coordinates that are scaled to the monitor. At 144 DPI the scale is
         // 1.5, and the 320-wide side panel covers 480 pixels.
-        float scale = DeviceDpi / 96f;
+        float scale = Brand.Dpi(this) / 96f;
         g.ScaleTransform(scale, scale);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         Brand.Cover(g, artwork, new RectangleF(0, 0, 320, 560));
@@ -216,7 +217,7 @@ internal sealed class SetupForm : Form
 
     private void Shortcut(string file)
     {
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell") ?? throw new IOException("Windows Script Host no está disponible para crear accesos directos.");
+        Type shellType = ShellType() ?? throw new IOException("Windows Script Host no está disponible para crear accesos directos.");
         dynamic shell = Activator.CreateInstance(shellType)!;
         try
         {
@@ -228,9 +229,21 @@ internal sealed class SetupForm : Form
                 link.Description = "Belvevik · Jugar, actualizar y reparar";
                 link.Save();
             }
-            finally { Marshal.FinalReleaseComObject(link); }
+            finally { Release(link); }
         }
-        finally { Marshal.FinalReleaseComObject(shell); }
+        finally { Release(shell); }
+    }
+
+    // Mono has no COM activation: there the Windows Script Host stand-in in stubs/WScriptShell serves the ProgID.
+    private static Type? ShellType()
+    {
+        try { return Type.GetTypeFromProgID("WScript.Shell"); }
+        catch (NotImplementedException) { return typeof(WScriptShell.Shell); }
+    }
+
+    private static void Release(object com)
+    {
+        if (Marshal.IsComObject(com)) Marshal.FinalReleaseComObject(com);
     }
 
     private void Remove()
@@ -239,7 +252,7 @@ internal sealed class SetupForm : Form
         foreach (string shortcut in new[] { menu, desktop })
         {
             if (!File.Exists(shortcut)) continue;
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
+            dynamic shell = Activator.CreateInstance(ShellType()!)!;
             try
             {
                 dynamic link = shell.CreateShortcut(shortcut);
@@ -250,9 +263,9 @@ internal sealed class SetupForm : Form
                     if (string.Equals((string)link.TargetPath, Path.Combine(install, "BelvevikLauncher.exe"), StringComparison.OrdinalIgnoreCase))
                         File.Delete(shortcut);
                 }
-                finally { Marshal.FinalReleaseComObject(link); }
+                finally { Release(link); }
             }
-            finally { Marshal.FinalReleaseComObject(shell); }
+            finally { Release(shell); }
         }
         Registry.CurrentUser.DeleteSubKeyTree(RegistryKey, throwOnMissingSubKey: false);
         string setup = Updater.SafePath(install, "ObnoRia.exe");

@@ -82,8 +82,27 @@ public sealed partial class Updater:IDisposable
  using var response=await http.GetAsync(new Uri(feed,"stable.json"),HttpCompletionOption.ResponseHeadersRead,timeout.Token);response.EnsureSuccessStatusCode();
  // A missing Content-Length skips this check; the loop below still enforces the limit.
  if(response.Content.Headers.ContentLength>2000000)throw new InvalidDataException("Manifiesto demasiado grande.");
- await using var input=await response.Content.ReadAsStreamAsync(timeout.Token);await using var output=new MemoryStream();var buffer=new byte[16384];int read;
+ using var input=await response.Content.ReadAsStreamAsync(timeout.Token);using var output=new MemoryStream();var buffer=new byte[16384];int read;
  while((read=await input.ReadAsync(buffer,timeout.Token))>0){if(output.Length+read>2000000)throw new InvalidDataException("Manifiesto demasiado grande.");output.Write(buffer,0,read);}return output.ToArray();
+}
+ async Task Download(PatchFile f,string stored,IProgress<UpdateProgress>?progress,CancellationToken ct)
+{
+ // A ".download" file left by an interrupted run is resumed with a Range request; one already at full size starts again.
+ var temp=stored+".download";CheckLinks(temp);long done=File.Exists(temp)?new FileInfo(temp).Length:0;if(done>=f.Size){File.Delete(temp);done=0;}
+ using var request=new HttpRequestMessage(HttpMethod.Get,new Uri(feed,"objects/"+f.Sha256));if(done>0)request.Headers.Range=new RangeHeaderValue(done,null);
+ using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,ct);response.EnsureSuccessStatusCode();
+ // A server that ignores the Range sends the whole object again, so the partial file is overwritten.
+ if(response.StatusCode!=System.Net.HttpStatusCode.PartialContent)done=0;
+ var buffer=ArrayPool<byte>.Shared.Rent(81920);
+ try
+ {
+  using var input=await response.Content.ReadAsStreamAsync(ct);using var output=new FileStream(temp,done>0?FileMode.Append:FileMode.Create,FileAccess.Write,FileShare.None);int read;
+  while((read=await input.ReadAsync(buffer,0,buffer.Length,ct))>0){if(done+read>f.Size)throw new InvalidDataException("La descarga supera el tamaño del archivo.");await output.WriteAsync(buffer,0,read,ct);done+=read;progress?.Report(new("Descargando "+f.Path,done,f.Size));}
+  output.Flush(true);
+ }
+ finally{ArrayPool<byte>.Shared.Return(buffer);}
+ if(!Matches(temp,f)){File.Delete(temp);throw new InvalidDataException("El archivo descargado no coincide con el parche.");}
+ File.Move(temp,stored,true);
 }
  public async Task<UpdateResult> Apply(string root,IProgress<UpdateProgress>?progress,CancellationToken ct)
  {
