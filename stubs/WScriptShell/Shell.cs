@@ -22,15 +22,15 @@ public sealed class Shortcut
         this.path = path;
         if (!File.Exists(path)) return;
         var values = File.ReadAllLines(path).Select(l => l.Split(['='], 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
-        TargetPath = values.TryGetValue(nameof(TargetPath), out var target) ? target : "";
-        WorkingDirectory = values.TryGetValue(nameof(WorkingDirectory), out var directory) ? directory : "";
-        Description = values.TryGetValue(nameof(Description), out var description) ? description : "";
+        string Value(string name) => values.TryGetValue(name, out var value) ? value : "";
+        TargetPath = Value(nameof(TargetPath));
+        WorkingDirectory = Value(nameof(WorkingDirectory));
+        Description = Value(nameof(Description));
     }
 
     public void Save()
     {
-        var folder = Path.GetDirectoryName(Path.GetFullPath(path));
-        if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         File.WriteAllLines(path, [$"{nameof(TargetPath)}={TargetPath}", $"{nameof(WorkingDirectory)}={WorkingDirectory}", $"{nameof(Description)}={Description}"]);
     }
 }

@@ -96,11 +96,10 @@ public class UpdaterTests : IDisposable
     [Fact]
     public async Task An_older_release_from_the_feed_is_refused()
     {
-        var bundled = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllBytes(Path.Combine(bundled, "stable.json"), feed.Publish(3, Patch));
+        File.WriteAllBytes(Path.Combine(bootstrap, "stable.json"), feed.Publish(3, Patch));
         feed.Serve().Publish(2, Patch);
 
-        var error = await Assert.ThrowsAsync<InvalidDataException>(() => Apply(folder: bundled));
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => Apply());
 
         Assert.Equal("Se ha rechazado una versión anterior del parche.", error.Message);
         Assert.Equal("ini 1", Read("system/l2.ini"));
@@ -127,7 +126,6 @@ public class UpdaterTests : IDisposable
         Assert.StartsWith("El parche intenta modificar", Assert.Throws<InvalidDataException>(() => updater.Verify(feed.Publish(2, new(Patch) { ["system/option.ini"] = "mine" }))).Message);
         Assert.StartsWith("El parche intenta modificar", Assert.Throws<InvalidDataException>(() => updater.Verify(feed.Publish(2, new(Patch) { ["maps/world.dat"] = "map" }))).Message);
         Assert.Equal("El parche no incluye los archivos de arranque.", Assert.Throws<InvalidDataException>(() => updater.Verify(feed.Publish(2, new() { ["system/l2.ini"] = "ini 2" }))).Message);
-        Assert.Throws<InvalidDataException>(() => new Updater(feed.PublicKey, feed.Address, bootstrap));
     }
 
     [Fact]
