@@ -26,7 +26,7 @@ public class InstallerTests : IDisposable
 
     public void Dispose()
     {
-        Run("pkill", "-f \"BelvevikLauncher.exe|BelvevikUninstall-\"");
+        Run("pkill", "-f \"BelvevikLauncher.exe|BelvevikUninstall-|ObnoRia.exe$\"");
         if (Directory.Exists(install)) Directory.Delete(install, true);
         File.Delete(desktop);
         File.Delete(menu);
@@ -150,7 +150,5 @@ public class InstallerTests : IDisposable
         WaitFor(() => Run("xdotool", "search --name \"^Belvevik$\"") != "");
 
         Assert.Single(Run("xdotool", "search --name \"^Instalar Belvevik Launcher$\"").Split(['\n'], StringSplitOptions.RemoveEmptyEntries));
-        first.Kill();
-        second.Kill();
     }
 }
