@@ -74,6 +74,7 @@ public sealed partial class Updater:IDisposable
    if(item.Existed){if(!File.Exists(backup))throw new IOException("Falta una copia para recuperar el parche. Conserva .belvevik y contacta con soporte.");File.Copy(backup,target,true);}else if(File.Exists(target)&&Hash(target)==item.Sha256)File.Delete(target);
   }
   File.Delete(pending);
+  var backups=SafePath(root,".belvevik/transactions/"+transaction.Id);if(Directory.Exists(backups))Directory.Delete(backups,true);
  }
  async Task<byte[]> GetManifest(CancellationToken ct)
 {
@@ -170,6 +171,8 @@ public sealed partial class Updater:IDisposable
    WriteAtomic(cache,selected);File.Delete(pending);
   }
   catch{Recover(root);throw;}
+  // The backups are removed only after the record, so Recover never lacks a copy.
+  var done=SafePath(root,".belvevik/transactions/"+id);if(Directory.Exists(done))Directory.Delete(done,true);
   return new UpdateResult(manifest.Version,needed.Count,offline);
  }
 }

@@ -53,6 +53,7 @@ public class UpdaterTests : IDisposable
         Assert.Equal("exe 2", Read("system/l2.exe"));
         Assert.Equal(envelope, File.ReadAllBytes(Path.Combine(client, ".belvevik/manifest.json")));
         Assert.Contains(new UpdateProgress("Descargando system/l2.exe", 5, 5), reports);
+        Assert.Empty(Directory.GetFiles(Path.Combine(client, ".belvevik/transactions"), "*", SearchOption.AllDirectories));
         Assert.Equal(0, (await Apply()).Repaired);
     }
 
@@ -137,6 +138,7 @@ public class UpdaterTests : IDisposable
         Assert.Equal("El archivo preparado se ha modificado.", failure.Message);
         Assert.Equal("ini 1", Read("system/l2.ini"));
         Assert.False(File.Exists(Path.Combine(client, ".belvevik/transaction.json")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(client, ".belvevik/transactions"), "*", SearchOption.AllDirectories));
 
         // A transaction left by a run that was killed mid-way is undone before anything is compared.
         var id = Guid.NewGuid().ToString("N");
