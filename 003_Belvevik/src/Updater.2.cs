@@ -172,7 +172,7 @@ public sealed partial class Updater:IDisposable
   }
   catch{Recover(root);throw;}
   // The backups are removed only after the record, so Recover never lacks a copy.
-  var done=SafePath(root,".belvevik/transactions/"+id);if(Directory.Exists(done))Directory.Delete(done,true);
+  var backups=SafePath(root,".belvevik/transactions/"+id);if(Directory.Exists(backups))Directory.Delete(backups,true);
   return new UpdateResult(manifest.Version,needed.Count,offline);
  }
 }
