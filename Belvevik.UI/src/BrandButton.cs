@@ -45,7 +45,7 @@ public sealed class BrandButton : Button
         // Inset by one pixel and shrunk so the border pen stays inside the client area. The corner
         // radius follows DPI: 8 at 96 DPI, 12 at 144 DPI.
         using var path = Brand.Round(new RectangleF(1f, 1f, Width - 3, Height - 3), 8 * scale);
-        var top = Primary ? Brand.Gold : hovered ? Color.FromArgb(45, 37, 26) : Color.FromArgb(30, 26, 20);
+        var top = Primary ? Brand.Gold : hovered ? Color.FromArgb(45, 37, 26) : Brand.Surface;
         var bottom = Primary ? Color.FromArgb(198, 151, 64) : Color.FromArgb(23, 20, 15);
         // Disabled colours override both the primary and hover gradients.
         if (!Enabled)
