@@ -165,7 +165,7 @@ internal sealed class SetupForm : Form
         // 1.5, and the 320-wide side panel covers 480 pixels.
         float scale = Brand.Dpi(this) / 96f;
         g.ScaleTransform(scale, scale);
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
         Brand.Cover(g, artwork, new RectangleF(0, 0, 320, 560));
         using (LinearGradientBrush side = new(new RectangleF(0, 0, 320, 560), Color.FromArgb(95, 11, 10, 8), Color.FromArgb(250, 11, 10, 8), 90f))
             g.FillRectangle(side, 0, 0, 320, 560);
